@@ -1,0 +1,7 @@
+namespace MelriVik.KhdSigner
+{
+    internal sealed class PdfSignatureInfo
+    {
+        internal string CertificateSubject;
+    }
+}
