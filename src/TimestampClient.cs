@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -53,17 +54,11 @@ namespace MelriVik.KhdSigner
             SignedCms signedCms = new SignedCms();
             signedCms.Decode(cms);
             SignerInfo signerInfo = OnlySigner(signedCms);
-            AsnEncodedData tokenData = null;
-            int tokens = 0;
-            foreach (CryptographicAttributeObject attribute in signerInfo.UnsignedAttributes)
-            {
-                if (attribute.Oid.Value == SignatureTimeStampTokenOid)
-                {
-                    tokens = checked(tokens + attribute.Values.Count);
-                    tokenData = attribute.Values.Count > 0 ? attribute.Values[0] : null;
-                }
-            }
-            if (tokens != 1)
+            AsnEncodedData[] tokens = signerInfo.UnsignedAttributes.Cast<CryptographicAttributeObject>()
+                .Where(attribute => attribute.Oid.Value == SignatureTimeStampTokenOid)
+                .SelectMany(attribute => attribute.Values.Cast<AsnEncodedData>())
+                .ToArray();
+            if (tokens.Length != 1)
             {
                 throw new InvalidDataException("The signature must carry exactly one timestamp token.");
             }
@@ -71,7 +66,7 @@ namespace MelriVik.KhdSigner
             Rfc3161TimestampToken token;
             int bytesRead;
             X509Certificate2 timestampCertificate;
-            if (!Rfc3161TimestampToken.TryDecode(tokenData.RawData, out token, out bytesRead)
+            if (!Rfc3161TimestampToken.TryDecode(tokens[0].RawData, out token, out bytesRead)
                 || !token.VerifySignatureForSignerInfo(signerInfo, out timestampCertificate, extraCandidates))
             {
                 throw new InvalidDataException("The timestamp token does not match the signature.");
