@@ -67,10 +67,8 @@ namespace MelriVik.KhdSigner
                 throw new SignerException(ExitCode.SigningFailed, "The digital signature is larger than the reserved PDF signature field.");
             }
 
-            string contentHex = SignZipService.ToHex(cms);
-            int contentsOffset = slots.ContentsHexOffset;
-            byte[] contentsHex = Encoding.ASCII.GetBytes(contentHex);
-            Buffer.BlockCopy(contentsHex, 0, pdf, contentsOffset, contentsHex.Length);
+            byte[] contentsHex = Encoding.ASCII.GetBytes(SignZipService.ToHex(cms));
+            Buffer.BlockCopy(contentsHex, 0, pdf, slots.ContentsHexOffset, contentsHex.Length);
 
             try
             {
